@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.InteropServices;
 
 namespace EyefinityPro.ADL
 {
@@ -64,4 +65,84 @@ namespace EyefinityPro.ADL
     /// through out pointers.
     /// </summary>
     internal delegate IntPtr ADL_Main_Memory_Alloc(int size);
+
+    /// <summary>
+    /// The driver's display library, bound at run time. An entry point that the library does not
+    /// export, or every one when no library is found, stays null.
+    /// </summary>
+    internal static class ADL
+    {
+        public const int ADL_OK = 0;
+
+        private static readonly IntPtr Library_ = LoadLibrary();
+
+        /// <summary>
+        /// Kept in a static field so the callback stays referenced while the library is loaded.
+        /// </summary>
+        public static readonly ADL_Main_Memory_Alloc ADL_Main_Memory_Alloc = Marshal.AllocCoTaskMem;
+
+        public static readonly ADL_Main_Control_Create ADL_Main_Control_Create = Bind<ADL_Main_Control_Create>();
+        public static readonly ADL_Main_Control_Destroy ADL_Main_Control_Destroy = Bind<ADL_Main_Control_Destroy>();
+        public static readonly ADL_Main_Control_Refresh ADL_Main_Control_Refresh = Bind<ADL_Main_Control_Refresh>();
+        public static readonly ADL_Adapter_NumberOfAdapters_Get ADL_Adapter_NumberOfAdapters_Get = Bind<ADL_Adapter_NumberOfAdapters_Get>();
+        public static readonly ADL_Adapter_AdapterInfoX2_Get ADL_Adapter_AdapterInfoX2_Get = Bind<ADL_Adapter_AdapterInfoX2_Get>();
+        public static readonly ADL_Adapter_Active_Get ADL_Adapter_Active_Get = Bind<ADL_Adapter_Active_Get>();
+        public static readonly ADL_Adapter_Active_Set ADL_Adapter_Active_Set = Bind<ADL_Adapter_Active_Set>();
+        public static readonly ADL_Adapter_Caps ADL_Adapter_Caps = Bind<ADL_Adapter_Caps>();
+        public static readonly ADL_Adapter_ASICFamilyType_Get ADL_Adapter_ASICFamilyType_Get = Bind<ADL_Adapter_ASICFamilyType_Get>();
+        public static readonly ADL_Adapter_Desktop_SupportedSLSGridTypes_Get ADL_Adapter_Desktop_SupportedSLSGridTypes_Get = Bind<ADL_Adapter_Desktop_SupportedSLSGridTypes_Get>();
+        public static readonly ADL_Display_DisplayInfo_Get ADL_Display_DisplayInfo_Get = Bind<ADL_Display_DisplayInfo_Get>();
+        public static readonly ADL_Display_DDCInfo2_Get ADL_Display_DDCInfo2_Get = Bind<ADL_Display_DDCInfo2_Get>();
+        public static readonly ADL_Display_Modes_Get ADL_Display_Modes_Get = Bind<ADL_Display_Modes_Get>();
+        public static readonly ADL_Display_Modes_Set ADL_Display_Modes_Set = Bind<ADL_Display_Modes_Set>();
+        public static readonly ADL_Display_PossibleMode_Get ADL_Display_PossibleMode_Get = Bind<ADL_Display_PossibleMode_Get>();
+        public static readonly ADL_Display_DisplayMapConfig_Get ADL_Display_DisplayMapConfig_Get = Bind<ADL_Display_DisplayMapConfig_Get>();
+        public static readonly ADL_Display_DisplayMapConfig_Set ADL_Display_DisplayMapConfig_Set = Bind<ADL_Display_DisplayMapConfig_Set>();
+        public static readonly ADL_Display_SLSMapIndexList_Get ADL_Display_SLSMapIndexList_Get = Bind<ADL_Display_SLSMapIndexList_Get>();
+        public static readonly ADL_Display_SLSMapConfigX2_Get ADL_Display_SLSMapConfigX2_Get = Bind<ADL_Display_SLSMapConfigX2_Get>();
+        public static readonly ADL_Display_SLSMapConfig_SetState ADL_Display_SLSMapConfig_SetState = Bind<ADL_Display_SLSMapConfig_SetState>();
+        public static readonly ADL_Display_SLSMapConfig_Valid ADL_Display_SLSMapConfig_Valid = Bind<ADL_Display_SLSMapConfig_Valid>();
+        public static readonly ADL_Display_SLSMapConfig_Create ADL_Display_SLSMapConfig_Create = Bind<ADL_Display_SLSMapConfig_Create>();
+        public static readonly ADL_Display_BezelOffset_Set ADL_Display_BezelOffset_Set = Bind<ADL_Display_BezelOffset_Set>();
+        public static readonly ADL_Display_Overlap_Set ADL_Display_Overlap_Set = Bind<ADL_Display_Overlap_Set>();
+
+        /// <summary>
+        /// Frees a buffer that the library allocated through ADL_Main_Memory_Alloc.
+        /// </summary>
+        public static void ADL_Main_Memory_Free(IntPtr buffer)
+        {
+            if (IntPtr.Zero != buffer)
+            {
+                Marshal.FreeCoTaskMem(buffer);
+            }
+        }
+
+        private static IntPtr LoadLibrary()
+        {
+            IntPtr library = IntPtr.Zero;
+
+            // The 64-bit library first, then the 32-bit one.
+            if (!NativeLibrary.TryLoad("atiadlxx.dll", out library))
+            {
+                NativeLibrary.TryLoad("atiadlxy.dll", out library);
+            }
+
+            return library;
+        }
+
+        /// <summary>
+        /// Each delegate type is named after the export it binds to.
+        /// </summary>
+        private static T Bind<T>() where T : Delegate
+        {
+            IntPtr entryPoint = IntPtr.Zero;
+
+            if (IntPtr.Zero != Library_ && NativeLibrary.TryGetExport(Library_, typeof(T).Name, out entryPoint))
+            {
+                return Marshal.GetDelegateForFunctionPointer<T>(entryPoint);
+            }
+
+            return null;
+        }
+    }
 }

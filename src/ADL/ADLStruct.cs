@@ -58,12 +58,34 @@ namespace EyefinityPro.ADL
         public int OSDisplayIndex;
     }
 
+    public struct ADLBezelTransientMode
+    {
+        public ADLMode DisplayMode;
+    }
+
+    public struct ADLDDCInfo2
+    {
+        public int PTMCx;
+        public int PTMCy;
+    }
+
     public struct ADLDisplayID
     {
         public int DisplayLogicalIndex;
         public int DisplayPhysicalIndex;
         public int DisplayLogicalAdapterIndex;
         public int DisplayPhysicalAdapterIndex;
+    }
+
+    public struct ADLDisplayInfo
+    {
+        public ADLDisplayID DisplayID;
+
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 256)]
+        public string DisplayName;
+
+        public int DisplayType;
+        public int DisplayInfoValue;
     }
 
     /// <summary>
@@ -92,6 +114,19 @@ namespace EyefinityPro.ADL
         public int DisplayTargetValue;
     }
 
+    public struct ADLMode
+    {
+        public int AdapterIndex;
+        public int XPos;
+        public int YPos;
+        public int XRes;
+        public int YRes;
+        public int ColourDepth;
+        public int RefreshRate;
+        public int Orientation;
+        public int ModeFlag;
+    }
+
     public struct ADLSLSGrid
     {
         public int AdapterIndex;
@@ -100,6 +135,15 @@ namespace EyefinityPro.ADL
         public int SLSGridColumn;
         public int SLSGridMask;
         public int iSLSGridValue;
+    }
+
+    public struct ADLSLSMap
+    {
+        public int AdapterIndex;
+        public ADLSLSGrid Grid;
+        public int NumSLSTarget;
+        public int Orientation;
+        public int SLSMapValue;
     }
 
     public struct ADLSLSMode
@@ -137,5 +181,17 @@ namespace EyefinityPro.ADL
         /// Start position of this mode's targets within the shared target array passed with it.
         /// </summary>
         public int FirstTargetArrayIndex;
+    }
+
+    public struct ADLSLSTarget
+    {
+        public int AdapterIndex;
+        public ADLDisplayTarget DisplayTarget;
+        public int SLSMapIndex;
+        public int SLSGridPositionX;
+        public int SLSGridPositionY;
+        public ADLMode ViewSize;
+        public int SLSTargetMask;
+        public int SLSTargetValue;
     }
 }
