@@ -1656,6 +1656,7 @@ namespace EyefinityPro
                     {
                         Marshal.StructureToPtr(outputTargets[i], new IntPtr(outputTargetBuffer.ToInt64() + (i * Marshal.SizeOf(outputTargets[i]))), false);
                     }
+                    ADL.ADL.ADL_Display_DisplayMapConfig_Set(masterAdIdx, numDisplayMaps, outputMapBuffer, numDisplayTargets, outputTargetBuffer);
                 }
                 catch { }
                 finally
