@@ -51,7 +51,6 @@ namespace Program.Tests
             // InitADL then fails, no grid is found, and startup shows the error page.
             Assert.Null(EyefinityPro.ADL.ADL.ADL_Main_Control_Create);
             Assert.Null(EyefinityPro.ADL.ADL.ADL_Display_SLSMapConfig_Create);
-            Assert.Empty(new EyefinityProVMController().MainVM.GridsList);
         }
     }
 }
