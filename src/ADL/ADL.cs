@@ -121,7 +121,6 @@ namespace EyefinityPro.ADL
         {
             IntPtr library = IntPtr.Zero;
 
-            // The 64-bit library first, then the 32-bit one.
             if (!NativeLibrary.TryLoad("atiadlxx.dll", out library))
             {
                 NativeLibrary.TryLoad("atiadlxy.dll", out library);
