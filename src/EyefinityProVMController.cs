@@ -238,7 +238,7 @@ namespace EyefinityPro
             foreach (EProGrid oneEProGrid in AllGrids_)
             {
                 XY newOne = new XY(oneEProGrid.slsGrid);
-                int insertIdx = 0;
+                int insertIdx = unsortedGrids.Count;
 
                 for (int i = 0; i < unsortedGrids.Count; i++)
                 {
@@ -253,13 +253,12 @@ namespace EyefinityPro
                         if (newOne.X < unsortedGrids[i].X)
                         {
                             insertIdx = i + 1;
-                            break;
                         }
                     }
                 }
 
-                // If no earlier entry outranks the new grid, insertIdx stays 0 and the grid is
-                // placed first.
+                // If the new grid outranks no entry, insertIdx stays at the end and the grid is
+                // placed last.
                 unsortedGrids.Insert(insertIdx, newOne);
             }
 
@@ -476,6 +475,7 @@ namespace EyefinityPro
                             // missing. A value that does not parse as a bool leaves overrideON
                             // false.
                             bool.TryParse((mainKey?.GetValue("EnableEyefinityPro", true) ?? true).ToString(), out overrideON);
+                            mainKey?.Dispose();
 
                             // A bus is used if it is capable and is either a workstation or has
                             // the override enabled.
@@ -1189,7 +1189,7 @@ namespace EyefinityPro
                                 Ensure_Extended();
 
                                 //This step is to ensure the adapter actually support the method above
-                                if (!AllGrids_.Contains(oneGrid))
+                                if (!AllGrids_.Exists(o => o.slsGrid.Equals(oneGrid.slsGrid)))
                                 {
                                     //Nope
                                     MainVM_.Grid = MainVM_.GridsList[0];
@@ -2027,9 +2027,7 @@ namespace EyefinityPro
                 List<ADL.ADLDisplayMap> allLCDAndNonSLSDisplayMaps = new List<ADL.ADLDisplayMap>();
                 List<ADL.ADLDisplayTarget> allLCDAndNonSLSDisplayTargets = new List<ADL.ADLDisplayTarget>();
 
-                // The guard checks the current list, not desiredSLS. An empty current list skips
-                // re-enabling.
-                if (null != AllEnabledSLSs_ && AllEnabledSLSs_.Count > 0)
+                if (null != desiredSLS && desiredSLS.Count > 0)
                 {
                     foreach (SLSTopology oneTopology in desiredSLS)
                     {
@@ -2136,6 +2134,7 @@ namespace EyefinityPro
                 int numSLSOffsetIn = 0;
                 IntPtr slsOffsetPtr = IntPtr.Zero;
 
+                success = false;
                 try
                 {
                     slsMapPtr = Marshal.AllocCoTaskMem(Marshal.SizeOf(currentSLSMap));
@@ -2224,6 +2223,13 @@ namespace EyefinityPro
                         }
                     }
                     catch { }
+                    finally
+                    {
+                        if (IntPtr.Zero != nativeModeIn)
+                        {
+                            ADL.ADL.ADL_Main_Memory_Free(nativeModeIn);
+                        }
+                    }
 
                     if (success)
                     {
@@ -2348,6 +2354,13 @@ namespace EyefinityPro
                         }
                     }
                     catch { }
+                    finally
+                    {
+                        if (IntPtr.Zero != currentDesiredModeIn)
+                        {
+                            ADL.ADL.ADL_Main_Memory_Free(currentDesiredModeIn);
+                        }
+                    }
 
                     if (success)
                     {
@@ -3173,7 +3186,7 @@ namespace EyefinityPro
             {
                 XY temp = (XY)param;
 
-                if (!temp.Equals(MainVM_))
+                if (!temp.Equals(MainVM_.Grid))
                 {
                     MainVM_.Grid = temp;
                     // The flag stops SLSDisplaysInit from repopulating while the assignment list

@@ -36,15 +36,16 @@ namespace EyefinityPro
 
         public bool CanExecute(object parameter)
         {
-            // A parameter that is neither null nor a T gives false; null is cast through to the
-            // predicate.
-            return (parameter is T || parameter == null) && CanExecute_((T)parameter);
+            // A parameter that is neither null nor a T gives false; null reaches the predicate as
+            // default(T).
+            return (parameter is T || parameter == null) && CanExecute_(parameter is T ? (T)parameter : default(T));
         }
 
         public void Execute(object parameter)
         {
-            // A parameter of the wrong type is ignored without error.
-            if (parameter is T || parameter == null)
+            // A parameter of the wrong type, or null when T is a value type, is ignored without
+            // error.
+            if (parameter is T || (parameter == null && default(T) == null))
             {
                 ExecuteAction_((T)parameter);
             }

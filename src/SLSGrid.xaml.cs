@@ -89,12 +89,17 @@ namespace EyefinityPro
                     slsGridCell.GridPosition = new XY(Column, Row);
                     DisplayViewModel display = null;
                     // FindDisplayInSLS always outputs a display, a 1920 x 1080 default when
-                    // nothing is found, so display is never null below. On a miss the cell's
-                    // DataContext and menu are left as they were.
+                    // nothing is found, so display is never null below. On a miss the cell is
+                    // emptied, as a new cell is.
                     if (FindDisplayInSLS(new XY(Column, Row), MainViewModel_.SLSDisplaysList, out display))
                     {
                         slsGridCell.DataContext = display;
                         slsGridCell.ContextMenu = (ContextMenu)FindResource("SLSContextMenu");
+                    }
+                    else
+                    {
+                        slsGridCell.DataContext = null;
+                        slsGridCell.ContextMenu = null;
                     }
 
                     // A display with a negative offset in either direction is drawn slightly
@@ -449,11 +454,17 @@ namespace EyefinityPro
 
         private void UserControl_DataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
         {
-            // Removing the handler before adding it keeps a repeated assignment of the same model
-            // from subscribing twice.
+            // The old model is let go before the new one is subscribed, so no model is subscribed
+            // twice and a replaced model no longer redraws the grid.
+            if (MainViewModel_ != null)
+            {
+                MainViewModel_.PropertyChanged -= MainViewModel__PropertyChanged;
+            }
             MainViewModel_ = e.NewValue as MainViewModel;
-            MainViewModel_.PropertyChanged -= MainViewModel__PropertyChanged;
-            MainViewModel_.PropertyChanged += MainViewModel__PropertyChanged;
+            if (MainViewModel_ != null)
+            {
+                MainViewModel_.PropertyChanged += MainViewModel__PropertyChanged;
+            }
         }
 
         private void MainViewModel__PropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)

@@ -46,6 +46,18 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void ACommandOnAValueTypeTakesANullParameterWithoutError()
+        {
+            int runs = 0;
+            RelayCommand<int> command = new RelayCommand<int>(o => runs++);
+
+            Assert.True(command.CanExecute(null));
+            command.Execute(null);
+            command.Execute(2);
+            Assert.Equal(1, runs);
+        }
+
+        [Fact]
         public void WithoutTheDisplayLibraryItsEntryPointsAreNull()
         {
             // InitADL then fails, no grid is found, and startup shows the error page.
